@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Linq;
+using System.Xml.Serialization;
+using System.Collections.Generic;
+using Microsoft.Build.Utilities;
+using Microsoft.Build.Framework;
+using TorviVia.Xml;
+
+namespace TorviVia.MsBuild
+{
+    public class TransformConfigTask : Microsoft.Build.Utilities.Task
+    {
+        [Required]
+        public ITaskItem[] SourceFiles { get; set; }
+        [Required]
+        public ITaskItem[] Transformations { get; set; }
+        [Required]
+        public string DestinationFolder { get; set; }
+
+        [Output]
+        public ITaskItem[] Output { get; set; }
+
+        TransformationConfiguration Configuration;
+       
+        public override bool Execute()
+        {
+            IList<ITaskItem> result = new List<ITaskItem>();
+            foreach (var sc in SourceFiles)
+            {
+                Log.LogMessage(MessageImportance.Normal, "Processing {0}", sc.ItemSpec);
+                
+                // A rooted or relative directory; it drives both the override lookup and the
+                // output subfolder.
+                var fileDirectory = Path.GetDirectoryName(sc.ItemSpec);
+                var fileName = Path.GetFileName(sc.ItemSpec);
+
+                // Never null, so the warning below is logged for every source file, even when no
+                // settings were found.
+                var overrides = this.GetConfigurationForFile(fileDirectory);
+                if (overrides != null)
+                {
+                    Log.LogWarning("Override found for {0}", sc.ItemSpec);
+                    foreach (var o in overrides)
+                    {
+                        Log.LogMessage("{0} => {1}", o.Key, o.Value);
+                    }
+                }
+
+                var sourceDoc = new XmlDocument();
+                // Preserving whitespace keeps original formatting and makes whitespace text nodes
+                // visible to the merger.
+                sourceDoc.PreserveWhitespace = true;
+                sourceDoc.Load(sc.ItemSpec);
+
+                foreach (var tr in Transformations)
+                {
+                    var transformationDirectory = Path.GetDirectoryName(tr.ItemSpec);
+                    // Plain prefix match: a transform in "conf" also applies to files under
+                    // "config", and transforms apply in item order, later ones winning.
+                    if (fileDirectory.StartsWith(transformationDirectory))
+                    {
+                        Log.LogMessage(MessageImportance.Normal, "Applying {0}", tr.ItemSpec);
+                        this.ApplyTransformation(sourceDoc, tr.ItemSpec, overrides);
+                    }
+                }
+
+                // A rooted file directory makes Combine discard DestinationFolder.
+                var destDirectory = Path.Combine(this.DestinationFolder, fileDirectory);
+                if (!Directory.Exists(destDirectory))
+                    Directory.CreateDirectory(destDirectory);
+
+                var destFile = Path.Combine(destDirectory, fileName);
+
+                this.Log.LogMessage(MessageImportance.Normal, "Writing to {0}", destFile);
+                var outputFileSettings = new XmlWriterSettings()
+                {
+                    Indent = true,
+                    IndentChars = "    ",
+                    NewLineChars = Environment.NewLine,
+                    NewLineHandling = NewLineHandling.Replace
+                };
+                using(var outputFileWriter = XmlWriter.Create(destFile, outputFileSettings))
+                    sourceDoc.Save(outputFileWriter);
+
+                var newTaskItem = new TaskItem(destFile);
+                result.Add(newTaskItem);
+            }
+            this.Output = result.ToArray();
+            return true;
+        }
+
+        private void ApplyTransformation(XmlDocument sourceDoc, string p, Dictionary<string, string> overrides)
+        {
+            XmlDocument transformDoc = new XmlDocument();
+            transformDoc.PreserveWhitespace = true;
+            transformDoc.Load(p);
+            XmlMerger merger = new XmlMerger(sourceDoc.DocumentElement);
+            merger.ApplyMerge(transformDoc.DocumentElement, overrides);
+        }
+
+        /// <summary>
+        /// Recurses to the root first so that settings closer to the file override outer ones.
+        /// Example: folder "a/b" reads "transformation.xml", "a/transformation.xml", then
+        /// "a/b/transformation.xml".
+        /// </summary>
+        private Dictionary<string, string> GetConfigurationForFile(string folder)
+        {
+            var result = new Dictionary<string, string>();
+            if (!String.IsNullOrEmpty(folder))
+            {
+                // Search overrides from outside in (e.g. source then dest then project) 
+                var up = Path.GetDirectoryName(folder);
+                // Replaces the empty dictionary with the parent's accumulated result.
+                result = GetConfigurationForFile(up);
+            }
+            var overrideFileName = Path.Combine(folder, @"transformation.xml");
+            Log.LogMessage("Looking for {0}", overrideFileName);
+            if (!String.IsNullOrEmpty(overrideFileName) && File.Exists(overrideFileName))
+            {
+                using (var fileStream = File.OpenRead(overrideFileName))
+                {
+                    var configSerializer = new XmlSerializer(typeof(TransformationConfiguration));
+                    var settings = (TransformationConfiguration)configSerializer.Deserialize(fileStream);
+                    // A settings file without Parameter entries may deserialize with a null list.
+                    foreach (var param in settings.Parameters)
+                    {
+                        // Indexer assignment lets a duplicate key take the last value instead of
+                        // throwing.
+                        result[param.Key] = param.Value;
+                    }
+                }
+            }
+            ; return result;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TorviVia.Validation
+{
+    /// <summary>
+    /// Validation failure tied to a named property.
+    /// </summary>
+    public interface IValidationError
+    {
+        string PropertyName { get; }
+
+        string Message { get; }
+    }
+}

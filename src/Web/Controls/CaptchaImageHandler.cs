@@ -1,0 +1,88 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Web;
+
+namespace TorviVia.Web.Controls
+{
+    public class CaptchaImageHandler : IHttpHandler
+    {
+
+        public void ProcessRequest(HttpContext context)
+        {
+            int width = int.Parse(context.Request.QueryString["width"]);
+            int height = int.Parse(context.Request.QueryString["height"]);
+            string key = context.Request.QueryString["key"];
+
+            string token = CaptchaImage.GetToken(key);
+
+            context.Response.Cache.SetNoStore();
+            context.Response.Cache.SetExpires(DateTime.MinValue);
+            context.Response.ContentType = "image/jpeg";
+            using (var bmpOut = new Bitmap(width, height))
+            {
+                using (var g = Graphics.FromImage(bmpOut))
+                {
+                    g.Clear(Color.White);
+
+                    var rect = new RectangleF(0, 0, width, height);
+
+                    var format = new StringFormat(StringFormat.GenericDefault);
+                    format.Alignment = StringAlignment.Center;
+                    format.LineAlignment = StringAlignment.Center;
+
+                    Font ff = new Font("Times New Roman", 25, FontStyle.Bold);
+                    g.DrawString(
+                        token,
+                        ff,
+                        new SolidBrush(Color.Black),
+                        rect, format);
+
+                    using (var bmpTwist = new Bitmap(width, height))
+                    {
+                        var rand = new Random();
+                        int distortion = rand.Next(10) + 5;
+                        WarpImage(bmpOut, bmpTwist, distortion);
+
+
+                        bmpTwist.Save(context.Response.OutputStream, ImageFormat.Jpeg);
+                    }
+                }
+            }
+        }
+
+        private void WarpImage(Bitmap source, Bitmap dest, double distortion)
+        {
+            var rand = new Random();
+
+            int height = dest.Height;
+            int width = dest.Width;
+
+            for (int i = 0; i < height; i++)
+            {
+                for (int j = 0; j < width; j++)
+                {
+                    int x = (int)((double)j + (distortion * Math.Sin(Math.PI * ((double)i) / 64.0)));
+                    int y = (int)((double)i + (distortion * Math.Cos(Math.PI * ((double)j) / 64.0)));
+                    if (x < 0 || x >= width) x = 0;
+                    if (y < 0 || y >= height) y = 0;
+                    var rgb1 = source.GetPixel(x, y);
+                    if (rand.Next(100) > 90)
+                    {
+                        rgb1 = Color.FromArgb(255 - rgb1.R, 255 - rgb1.B, 255 - rgb1.G);
+                    }
+                    dest.SetPixel(j, i, rgb1);
+                }
+            }
+        }
+
+        public bool IsReusable
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+    }
+}
