@@ -59,7 +59,7 @@ namespace TorviVia.Net
 
 					if (sourceIPa.IsInSameSubnet(
 							compareIP,
-							SubnetMask.CreateByHostBitLength(subnet)))
+							SubnetMask.CreateByHostBitLength(32 - subnet)))
 						return true;
 				}
 				else

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using TorviVia.Configuration;
 
 namespace TorviVia.Web.Controls
 {
@@ -80,8 +79,6 @@ namespace TorviVia.Web.Controls
 		public event SearchBoxEventHandler SearchTextSubmitted;
 		#endregion
 	}
-
-	public delegate void SearchBoxEventHandler(object sender, SearchBoxEventArgs e);
 
     public class SearchBoxEventArgs : EventArgs
     {

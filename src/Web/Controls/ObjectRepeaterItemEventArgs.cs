@@ -1,0 +1,11 @@
+using System;
+
+namespace TorviVia.Web.Controls
+{
+    /// <summary>
+    /// Arguments of ObjectRepeaterItemEventHandler.
+    /// </summary>
+    public class ObjectRepeaterItemEventArgs : EventArgs
+    {
+    }
+}
