@@ -14,6 +14,8 @@ namespace TorviVia.Data
 
         IQueryable<T> Where<T>(Expression<Func<T, bool>> expression) where T : class;
 
+        bool Any<T>(Expression<Func<T, bool>> expression) where T : class;
+
         /// <summary>
         /// Single throws when no row or more than one row matches; SingleOrDefault returns null
         /// when no row matches.
