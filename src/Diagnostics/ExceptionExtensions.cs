@@ -46,8 +46,8 @@ namespace TorviVia.Diagnostics
 
                 foreach (System.Collections.DictionaryEntry entry in exception.Data)
                 {
-                    // A null value in Data throws here.
-                    sb.Append("    " + entry.Key + " = " + entry.Value.ToString());
+                    // A null value is rendered as empty text.
+                    sb.Append("    " + entry.Key + " = " + entry.Value);
                     sb.Append(lineSeparator);
                 }
             }

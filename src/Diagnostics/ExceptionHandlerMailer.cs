@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Text;
 using System.Web;
@@ -38,6 +39,14 @@ namespace TorviVia.Diagnostics
             using (var message = new MailMessage(_configuration.From, _configuration.To, _configuration.Subject, body.ToString()))
             using (var client = new SmtpClient())
             {
+                // Mono's SmtpClient takes only the network settings from the configuration.
+                var settings = ConfigurationHelper.GetSection<SmtpSection>("system.net/mailSettings/smtp");
+                if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                {
+                    client.DeliveryMethod = settings.DeliveryMethod;
+                    client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                }
+
                 client.Send(message);
             }
         }

@@ -18,6 +18,11 @@ namespace TorviVia.Diagnostics
         /// </summary>
         private static IList<IExceptionHandler> __handlers = new List<IExceptionHandler>();
 
+        /// <summary>
+        /// Handlers added through AddExceptionHandler, kept when Init rebuilds the list.
+        /// </summary>
+        private static IList<IExceptionHandler> __addedHandlers = new List<IExceptionHandler>();
+
         #region IHttpModule Members
 
         public void Init(HttpApplication context)
@@ -33,6 +38,8 @@ namespace TorviVia.Diagnostics
                 {
                     // resetting list
                     __handlers.Clear();
+                    foreach (var handler in __addedHandlers)
+                        __handlers.Add(handler);
 
                     // adding handlers
                     if (config.Mailer != null)
@@ -48,12 +55,13 @@ namespace TorviVia.Diagnostics
         }
 
         /// <summary>
-        /// Handlers added here are dropped again the next time Init rebuilds the list.
+        /// Handlers added here are kept when Init rebuilds the list.
         /// </summary>
         public static void AddExceptionHandler(IExceptionHandler handler)
         {
             lock (__handlers)
             {
+                __addedHandlers.Add(handler);
                 __handlers.Add(handler);
             }
         }
@@ -98,9 +106,8 @@ namespace TorviVia.Diagnostics
                 {
                     try
                     {
-                        // Needs a current HttpContext; outside a request this throws, the
-                        // exception is caught and traced, and the handler is skipped.
-                        var request = HttpContext.Current.Request;
+                        // Outside a request the handlers get a null request.
+                        var request = HttpContext.Current == null ? null : HttpContext.Current.Request;
 
                         // mathing exclusion rule
                         if (!MatchesExcludeRules(error.GetBaseException(), currentHandler.Excludes, request))

@@ -31,15 +31,22 @@ namespace TorviVia.MsBuild
             {
                 Log.LogMessage(MessageImportance.Normal, "Processing {0}", sc.ItemSpec);
                 
-                // A rooted or relative directory; it drives both the override lookup and the
-                // output subfolder.
+                // A relative directory; it drives both the override lookup and the output
+                // subfolder. A rooted one is taken relative to the project folder (else to its
+                // root), so that the output lands under DestinationFolder.
                 var fileDirectory = Path.GetDirectoryName(sc.ItemSpec);
                 var fileName = Path.GetFileName(sc.ItemSpec);
+                if (Path.IsPathRooted(fileDirectory))
+                {
+                    var projectDirectory = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
+                    fileDirectory = (fileDirectory + Path.DirectorySeparatorChar).StartsWith(projectDirectory)
+                        ? fileDirectory.Substring(projectDirectory.Length - 1) : fileDirectory.Substring(Path.GetPathRoot(fileDirectory).Length);
+                    fileDirectory = fileDirectory.Trim(Path.DirectorySeparatorChar);
+                }
 
-                // Never null, so the warning below is logged for every source file, even when no
-                // settings were found.
+                // Empty when no settings were found.
                 var overrides = this.GetConfigurationForFile(fileDirectory);
-                if (overrides != null)
+                if (overrides.Count > 0)
                 {
                     Log.LogWarning("Override found for {0}", sc.ItemSpec);
                     foreach (var o in overrides)
@@ -56,17 +63,16 @@ namespace TorviVia.MsBuild
 
                 foreach (var tr in Transformations)
                 {
-                    var transformationDirectory = Path.GetDirectoryName(tr.ItemSpec);
-                    // Plain prefix match: a transform in "conf" also applies to files under
-                    // "config", and transforms apply in item order, later ones winning.
-                    if (fileDirectory.StartsWith(transformationDirectory))
+                    var transformationDirectory = Path.GetDirectoryName(Path.GetFullPath(tr.ItemSpec)) + Path.DirectorySeparatorChar;
+                    // Whole folder names: a transform applies to files in its folder and below,
+                    // and transforms apply in item order, later ones winning.
+                    if ((Path.GetDirectoryName(Path.GetFullPath(sc.ItemSpec)) + Path.DirectorySeparatorChar).StartsWith(transformationDirectory))
                     {
                         Log.LogMessage(MessageImportance.Normal, "Applying {0}", tr.ItemSpec);
                         this.ApplyTransformation(sourceDoc, tr.ItemSpec, overrides);
                     }
                 }
 
-                // A rooted file directory makes Combine discard DestinationFolder.
                 var destDirectory = Path.Combine(this.DestinationFolder, fileDirectory);
                 if (!Directory.Exists(destDirectory))
                     Directory.CreateDirectory(destDirectory);
@@ -123,8 +129,8 @@ namespace TorviVia.MsBuild
                 {
                     var configSerializer = new XmlSerializer(typeof(TransformationConfiguration));
                     var settings = (TransformationConfiguration)configSerializer.Deserialize(fileStream);
-                    // A settings file without Parameter entries may deserialize with a null list.
-                    foreach (var param in settings.Parameters)
+                    // A settings file without Parameter entries reads as no overrides.
+                    foreach (var param in settings.Parameters ?? new List<TransformationConfiguration.ParameterEntry>())
                     {
                         // Indexer assignment lets a duplicate key take the last value instead of
                         // throwing.

@@ -44,9 +44,13 @@ namespace System.Data.SqlServerCe
 
         internal readonly SqliteConnection Inner = new SqliteConnection();
 
+        /// <summary>
+        /// SQLite runs several readers on one connection. Saying so keeps LINQ to SQL from copying
+        /// open results into DataTables, which can't take SQLite's untyped expression columns.
+        /// </summary>
         public override string ConnectionString
         {
-            get { return Inner.ConnectionString; }
+            get { return Inner.ConnectionString + ";MultipleActiveResultSets=True"; }
             set { Inner.ConnectionString = value; }
         }
 

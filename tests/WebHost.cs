@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+
+namespace TorviVia.Tests
+{
+    /// <summary>
+    /// An ASP.NET application at / in the folder site of the test output, set up in its own domain
+    /// as the host sets it up, with the test assemblies in its bin and a copy of App.config as its
+    /// web.config. Tests send it
+    /// requests, or run a static method of theirs in it.
+    /// </summary>
+    public class WebHost : MarshalByRefObject
+    {
+        private static WebHost _instance;
+
+        private static WebHost Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    string output = AppDomain.CurrentDomain.BaseDirectory;
+                    string site = Path.Combine(output, "site");
+                    Directory.CreateDirectory(Path.Combine(site, "bin"));
+                    foreach (string assembly in Directory.GetFiles(output, "*.dll"))
+                    {
+                        File.Copy(assembly, Path.Combine(site, "bin", Path.GetFileName(assembly)), true);
+                    }
+                    File.Copy(Path.Combine(output, "TorviVia.Tests.dll.config"), Path.Combine(site, "web.config"), true);
+
+                    _instance = (WebHost)ApplicationHost.CreateApplicationHost(typeof(WebHost), "/", site);
+                }
+                return _instance;
+            }
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Sends a request through the application and returns what it answered.
+        /// </summary>
+        public static string Request(string page, string query, string remoteAddress)
+        {
+            return Instance.Process(page, query, remoteAddress);
+        }
+
+        /// <summary>
+        /// Runs a static method in the application's domain within a request to page?query, or
+        /// outside any request when page is null.
+        /// </summary>
+        public static void Run(Action test, string page, string query, string remoteAddress)
+        {
+            string failure = Instance.RunInRequest(test, page, query, remoteAddress);
+            if (failure != null)
+            {
+                throw new Exception(failure);
+            }
+        }
+
+        private string Process(string page, string query, string remoteAddress)
+        {
+            var output = new StringWriter();
+            var request = new WorkerRequest(page, query, remoteAddress, output);
+            HttpRuntime.ProcessRequest(request);
+            request.Done.WaitOne(TimeSpan.FromSeconds(60));
+            return output.ToString();
+        }
+
+        private string RunInRequest(Action test, string page, string query, string remoteAddress)
+        {
+            HttpContext.Current = page == null ? null : new HttpContext(new WorkerRequest(page, query, remoteAddress, new StringWriter()));
+            try
+            {
+                test();
+                return null;
+            }
+            catch (Exception e)
+            {
+                return e.ToString();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        private class WorkerRequest : SimpleWorkerRequest
+        {
+            private readonly string _remoteAddress;
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+
+            public WorkerRequest(string page, string query, string remoteAddress, TextWriter output)
+                : base(page, query, output)
+            {
+                _remoteAddress = remoteAddress;
+            }
+
+            public override string GetRemoteAddress()
+            {
+                return _remoteAddress;
+            }
+
+            public override void EndOfRequest()
+            {
+                Done.Set();
+            }
+        }
+    }
+}
