@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -47,7 +48,20 @@ namespace TorviVia.Tests
         /// </summary>
         public static string Request(string page, string query, string remoteAddress)
         {
-            return Instance.Process(page, query, remoteAddress);
+            return Encoding.UTF8.GetString(Instance.Process(page, query, remoteAddress));
+        }
+
+        public static byte[] RequestBytes(string page, string query)
+        {
+            return Instance.Process(page, query, "127.0.0.1");
+        }
+
+        /// <summary>
+        /// A request of the application's domain, for a test that runs there.
+        /// </summary>
+        public static HttpRequest CreateRequest(string page, string query, string remoteAddress)
+        {
+            return new HttpContext(new WorkerRequest(page, query, remoteAddress)).Request;
         }
 
         /// <summary>
@@ -63,18 +77,17 @@ namespace TorviVia.Tests
             }
         }
 
-        private string Process(string page, string query, string remoteAddress)
+        private byte[] Process(string page, string query, string remoteAddress)
         {
-            var output = new StringWriter();
-            var request = new WorkerRequest(page, query, remoteAddress, output);
+            var request = new WorkerRequest(page, query, remoteAddress);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(60));
-            return output.ToString();
+            return request.Body.ToArray();
         }
 
         private string RunInRequest(Action test, string page, string query, string remoteAddress)
         {
-            HttpContext.Current = page == null ? null : new HttpContext(new WorkerRequest(page, query, remoteAddress, new StringWriter()));
+            HttpContext.Current = page == null ? null : new HttpContext(new WorkerRequest(page, query, remoteAddress));
             try
             {
                 test();
@@ -94,11 +107,17 @@ namespace TorviVia.Tests
         {
             private readonly string _remoteAddress;
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public readonly MemoryStream Body = new MemoryStream();
 
-            public WorkerRequest(string page, string query, string remoteAddress, TextWriter output)
-                : base(page, query, output)
+            public WorkerRequest(string page, string query, string remoteAddress)
+                : base(page, query, TextWriter.Null)
             {
                 _remoteAddress = remoteAddress;
+            }
+
+            public override void SendResponseFromMemory(byte[] data, int length)
+            {
+                Body.Write(data, 0, length);
             }
 
             public override string GetRemoteAddress()
