@@ -1,7 +1,9 @@
 using System;
+using System.Data.Linq;
 using System.IO;
 using System.Linq;
 using TorviVia.Data;
+using TorviVia.Data.Linq;
 using TorviVia.Diagnostics;
 using Xunit;
 
@@ -68,6 +70,41 @@ namespace TorviVia.Tests
             using (var context = new DataContextBuilder("exceptions").Build())
             {
                 Assert.Equal(new[] { "committed" }, context.Select<ExceptionHandlerSql.LogEntry>().Select(p => p.Message).ToArray());
+            }
+        }
+    
+        private class Repository : LinqToSqlRepository<DataContext>
+        {
+            protected override DataContext CreateDataContext()
+            {
+                return new DataContext(ConfigurationHelper.GetConnectionString("exceptions"));
+            }
+
+            protected override DataLoadOptions CreateFullDataLoadOptions()
+            {
+                return new DataLoadOptions();
+            }
+
+            public int InsertThenRollBack()
+            {
+                var context = GetDataContext(true, false);
+                BeginTransaction();
+                Assert.Equal("A transaction is already open", Assert.Throws<Exception>(() => BeginTransaction()).Message);
+                context.GetTable<ExceptionHandlerSql.LogEntry>().InsertOnSubmit(Entry("rolled back"));
+                context.SubmitChanges();
+                RollBack();
+                Assert.Equal("A transaction is required", Assert.Throws<Exception>(() => RollBack()).Message);
+                Assert.Equal("A transaction is required", Assert.Throws<Exception>(() => Commit()).Message);
+                return GetDataContext(false, false).GetTable<ExceptionHandlerSql.LogEntry>().Count();
+            }
+        }
+
+        [Fact]
+        public void RepositoryTransactionRulesAndRollBack()
+        {
+            using (var repository = new Repository())
+            {
+                Assert.Equal(0, repository.InsertThenRollBack());
             }
         }
     }

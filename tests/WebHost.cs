@@ -48,20 +48,28 @@ namespace TorviVia.Tests
         /// </summary>
         public static string Request(string page, string query, string remoteAddress)
         {
-            return Encoding.UTF8.GetString(Instance.Process(page, query, remoteAddress));
+            return Encoding.UTF8.GetString(Instance.Process(page, query, remoteAddress, null));
+        }
+
+        /// <summary>
+        /// Posts the form fields, given as name=value&amp;..., to page?query.
+        /// </summary>
+        public static string Post(string page, string query, string form)
+        {
+            return Encoding.UTF8.GetString(Instance.Process(page, query, "127.0.0.1", form));
         }
 
         public static byte[] RequestBytes(string page, string query)
         {
-            return Instance.Process(page, query, "127.0.0.1");
+            return Instance.Process(page, query, "127.0.0.1", null);
         }
 
         /// <summary>
         /// A request of the application's domain, for a test that runs there.
         /// </summary>
-        public static HttpRequest CreateRequest(string page, string query, string remoteAddress)
+        public static HttpContext CreateContext(string page, string query, string remoteAddress)
         {
-            return new HttpContext(new WorkerRequest(page, query, remoteAddress)).Request;
+            return new HttpContext(new WorkerRequest(page, query, remoteAddress, null));
         }
 
         /// <summary>
@@ -77,9 +85,9 @@ namespace TorviVia.Tests
             }
         }
 
-        private byte[] Process(string page, string query, string remoteAddress)
+        private byte[] Process(string page, string query, string remoteAddress, string form)
         {
-            var request = new WorkerRequest(page, query, remoteAddress);
+            var request = new WorkerRequest(page, query, remoteAddress, form);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(60));
             return request.Body.ToArray();
@@ -87,7 +95,7 @@ namespace TorviVia.Tests
 
         private string RunInRequest(Action test, string page, string query, string remoteAddress)
         {
-            HttpContext.Current = page == null ? null : new HttpContext(new WorkerRequest(page, query, remoteAddress));
+            HttpContext.Current = page == null ? null : CreateContext(page, query, remoteAddress);
             try
             {
                 test();
@@ -106,13 +114,43 @@ namespace TorviVia.Tests
         private class WorkerRequest : SimpleWorkerRequest
         {
             private readonly string _remoteAddress;
+            private readonly byte[] _form;
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly MemoryStream Body = new MemoryStream();
 
-            public WorkerRequest(string page, string query, string remoteAddress)
+            public WorkerRequest(string page, string query, string remoteAddress, string form)
                 : base(page, query, TextWriter.Null)
             {
                 _remoteAddress = remoteAddress;
+                _form = form == null ? null : Encoding.UTF8.GetBytes(form);
+            }
+
+            public override string GetHttpVerbName()
+            {
+                return _form == null ? "GET" : "POST";
+            }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (_form != null && index == HeaderContentType)
+                {
+                    return "application/x-www-form-urlencoded";
+                }
+                if (_form != null && index == HeaderContentLength)
+                {
+                    return _form.Length.ToString();
+                }
+                return base.GetKnownRequestHeader(index);
+            }
+
+            public override byte[] GetPreloadedEntityBody()
+            {
+                return _form;
+            }
+
+            public override bool IsEntireEntityBodyIsPreloaded()
+            {
+                return true;
             }
 
             public override void SendResponseFromMemory(byte[] data, int length)

@@ -38,7 +38,7 @@ namespace TorviVia.Tests
                 new ExceptionHandlerExclude { SourceIP = "172.16.0.9" }
             };
             Func<string, bool> fromAddress = address =>
-                ExposedModule.Matches(new Exception("x"), excludes, WebHost.CreateRequest("default.aspx", "", address));
+                ExposedModule.Matches(new Exception("x"), excludes, WebHost.CreateContext("default.aspx", "", address).Request);
 
             Assert.True(fromAddress("192.168.1.77"));
             Assert.False(fromAddress("192.168.2.1"));
