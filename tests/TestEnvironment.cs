@@ -22,7 +22,7 @@ namespace TorviVia.Tests
                 connection.ConnectionString = builder.ConnectionString;
                 connection.Open();
                 var command = connection.CreateCommand();
-                command.CommandText = File.ReadAllText("ExceptionHandlerSql.sql");
+                command.CommandText = File.ReadAllText("Diagnostics/ExceptionHandlerSql.sql");
                 command.ExecuteNonQuery();
             }
         }

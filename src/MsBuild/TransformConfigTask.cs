@@ -61,12 +61,13 @@ namespace TorviVia.MsBuild
                 sourceDoc.PreserveWhitespace = true;
                 sourceDoc.Load(sc.ItemSpec);
 
+                var sourceDirectory = Path.GetDirectoryName(Path.GetFullPath(sc.ItemSpec)) + Path.DirectorySeparatorChar;
                 foreach (var tr in Transformations)
                 {
                     var transformationDirectory = Path.GetDirectoryName(Path.GetFullPath(tr.ItemSpec)) + Path.DirectorySeparatorChar;
                     // Whole folder names: a transform applies to files in its folder and below,
                     // and transforms apply in item order, later ones winning.
-                    if ((Path.GetDirectoryName(Path.GetFullPath(sc.ItemSpec)) + Path.DirectorySeparatorChar).StartsWith(transformationDirectory))
+                    if (sourceDirectory.StartsWith(transformationDirectory))
                     {
                         Log.LogMessage(MessageImportance.Normal, "Applying {0}", tr.ItemSpec);
                         this.ApplyTransformation(sourceDoc, tr.ItemSpec, overrides);
