@@ -162,7 +162,20 @@ namespace System.Data.SqlServerCe
         private SqlCeConnection _connection;
         private SqlCeTransaction _transaction;
 
-        public override string CommandText { get; set; }
+        private string _commandText;
+
+        /// <summary>
+        /// The SQL as LINQ to SQL wrote it; SQLite runs it rewritten.
+        /// </summary>
+        public override string CommandText
+        {
+            get { return _commandText; }
+            set
+            {
+                _commandText = value;
+                _inner.CommandText = value == null ? null : Rewrite(value);
+            }
+        }
 
         public override int CommandTimeout
         {
@@ -225,19 +238,16 @@ namespace System.Data.SqlServerCe
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            _inner.CommandText = Rewrite(CommandText);
             return new SqlCeDataReader(_inner.ExecuteReader(behavior));
         }
 
         public override int ExecuteNonQuery()
         {
-            _inner.CommandText = Rewrite(CommandText);
             return _inner.ExecuteNonQuery();
         }
 
         public override object ExecuteScalar()
         {
-            _inner.CommandText = Rewrite(CommandText);
             return _inner.ExecuteScalar();
         }
 
