@@ -133,9 +133,9 @@ namespace TorviVia.Tests
         [Fact]
         public void ViewerListsPagesCountsAndShowsDetails()
         {
-            var today = DateTime.Today.AddHours(12);
+            var today = DateTime.Today.AddHours(12).AddTicks(1234);
             Store("oldest", today.AddDays(-2));
-            Store("middle", today.AddHours(-1));
+            Store("middle", today.AddTicks(-3));
             Store("newest", today);
 
             var page = WebHost.Request("exceptions.axd", "rows=2&startat=0", "127.0.0.1");
@@ -144,6 +144,7 @@ namespace TorviVia.Tests
             Assert.Contains("<td nowrap=\"true\">2</td>", page);
             Assert.Contains("67%", page);
             Assert.Contains("33%", page);
+            Assert.Contains("<span class=\"small\">TorviVia 1.0.0.0</span>", page);
 
             page = WebHost.Request("exceptions.axd", "rows=2&startat=2", "127.0.0.1");
             Assert.Contains("oldest", page);

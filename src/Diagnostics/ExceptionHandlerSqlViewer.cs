@@ -384,9 +384,9 @@ table td.nopad { padding-right:5 }
             writer.RenderBeginTag(HtmlTextWriterTag.Span);
             string versionText = VersionLabelText.GetDisplayText(
                 Assembly.GetExecutingAssembly(), VersionInformation.AssemblyVersion);
+            writer.Write(versionText);
             writer.RenderEndTag();
 
-            writer.Write(versionText);
             writer.RenderEndTag();
         }
 	}

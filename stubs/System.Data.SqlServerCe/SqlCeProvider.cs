@@ -381,9 +381,13 @@ namespace System.Data.SqlServerCe
             }
         }
 
+        /// <summary>
+        /// The date at SQL Server Compact's precision: ticks below a millisecond are dropped.
+        /// </summary>
         internal static DateTime ToDateTime(object value)
         {
-            return value is DateTime ? (DateTime)value : DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
+            DateTime date = value is DateTime ? (DateTime)value : DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
+            return date.AddTicks(-(date.Ticks % TimeSpan.TicksPerMillisecond));
         }
     }
 
