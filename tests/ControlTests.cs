@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
@@ -26,10 +27,18 @@ namespace TorviVia.Tests
         {
             string page = WebHost.Request("controls.axd", "case=checkboxes", "127.0.0.1");
 
-            Assert.Matches("<input id=\"plain_1\" type=\"checkbox\" name=\"plain\\$1\" checked=\"checked\" />\\s*</td><td><label for=\"plain_1\">B &amp; b</label>", page);
+            Assert.Matches("<input id=\"plain_1\" type=\"checkbox\" name=\"plain\\$1\" checked=\"checked\" value=\"b\" />\\s*</td><td><label for=\"plain_1\">B &amp; b</label>", page);
             Assert.DoesNotMatch("id=\"plain_0\"[^>]*checked", page);
             Assert.Matches("id=\"member_2\"[^>]*checked", page);
             Assert.DoesNotMatch("id=\"member_1\"[^>]*checked", page);
+
+            // Ticks plain_0 and member_1 as a browser posts them back: each with its input's value.
+            string Posted(string name) => "&" + name + "=" + Uri.EscapeDataString(Regex.Match(page, "name=\"" + Regex.Escape(name) + "\"[^>]*value=\"([^\"]*)").Groups[1].Value);
+            page = WebHost.Post("controls.axd", "case=checkboxes", "__EVENTTARGET=" + Posted("__VIEWSTATE") + Posted("plain$0") + Posted("member$1"));
+            Assert.Matches("id=\"plain_0\"[^>]*checked", page);
+            Assert.DoesNotMatch("id=\"plain_1\"[^>]*checked", page);
+            Assert.Matches("id=\"member_1\"[^>]*checked", page);
+            Assert.DoesNotMatch("id=\"member_[02]\"[^>]*checked", page);
         }
 
         [Fact]

@@ -181,6 +181,7 @@ namespace TorviVia.Web.Controls
             controlToRepeat.TextAlign = TextAlign;
             controlToRepeat.Checked = Items[repeatIndex].Selected;
             controlToRepeat.Enabled = Enabled;
+            controlToRepeat.InputAttributes["value"] = Items[repeatIndex].Value;
 
             //Render the Ctrl
             controlToRepeat.RenderControl(writer);
