@@ -1,5 +1,6 @@
 using System;
 using System.Data.Linq;
+using System.Data.Linq.Mapping;
 using System.IO;
 using System.Linq;
 using TorviVia.Data;
@@ -97,6 +98,36 @@ namespace TorviVia.Tests
                 Assert.Equal("A transaction is required", Assert.Throws<Exception>(() => Commit()).Message);
                 return GetDataContext(false, false).GetTable<ExceptionHandlerSql.LogEntry>().Count();
             }
+        }
+
+        [Table]
+        public class Customer
+        {
+            private EntitySet<Order> _orders = new EntitySet<Order>();
+            [Column(IsPrimaryKey = true)] public int Id { get; set; }
+            [Association(Storage = "_orders", OtherKey = "CustomerId")] public EntitySet<Order> Orders { get { return _orders; } }
+        }
+
+        [Table]
+        public class Order
+        {
+            [Column(IsPrimaryKey = true)] public int Id { get; set; }
+            [Column] public int CustomerId { get; set; }
+            [Column] public decimal Total { get; set; }
+        }
+
+        [Fact]
+        public void LoadWithOfOneToManyGivesEachParentItsMatchingChildren()
+        {
+            new DataContext(ConfigurationHelper.GetConnectionString("exceptions")).ExecuteCommand(
+                "CREATE TABLE [Customer] (Id INT PRIMARY KEY); CREATE TABLE [Order] (Id INT PRIMARY KEY, CustomerId INT, Total NUMERIC); " +
+                "INSERT INTO [Customer] VALUES (1), (2), (3); INSERT INTO [Order] VALUES (1, 1, 5), (2, 1, 0.5), (3, 1, 7), (4, 2, 0.2), (5, 3, 2)");
+
+            var customers = new DataContextBuilder("exceptions").LoadWith<Customer>(c => c.Orders)
+                .AssociateWith<Customer>(c => c.Orders.Where(o => o.Total > 1m)).Build()
+                .Select<Customer>().OrderBy(c => c.Id).ToList();
+
+            Assert.Equal(new[] { "1:1,3", "2:", "3:5" }, customers.Select(c => c.Id + ":" + string.Join(",", c.Orders.Select(o => o.Id))).ToArray());
         }
 
         [Fact]

@@ -3,8 +3,9 @@
 // Source ends in .sdf, and takes its connection from the factory registered under the invariant
 // name System.Data.SqlServerCe.3.5. These classes hand the work on to SQLite through Mono's
 // Mono.Data.Sqlite, so the .sdf file is an SQLite database. The command rewrites what that mode
-// writes and SQLite lacks: SELECT TOP (n) becomes LIMIT n, and DATEADD / DATEPART get their unit
-// quoted and run as SQLite functions.
+// writes and SQLite lacks: SELECT TOP (n) becomes LIMIT n, the one-column subquery of an OUTER
+// APPLY stands in place of its column, and DATEADD / DATEPART get their unit quoted and run as
+// SQLite functions, at SQL Server Compact's millisecond precision.
 using System.Collections;
 using System.Data.Common;
 using System.Globalization;
@@ -156,6 +157,8 @@ namespace System.Data.SqlServerCe
     public sealed class SqlCeCommand : DbCommand
     {
         private static readonly Regex Top = new Regex(@"\bTOP\s*\(([^()]*)\)\s*", RegexOptions.IgnoreCase);
+        private static readonly Regex OuterApply = new Regex(@"\s*\bOUTER\s+APPLY\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex ApplyAlias = new Regex(@"\G\)\s*AS\s*(\[\w+\])", RegexOptions.IgnoreCase);
         private static readonly Regex DateFunction = new Regex(@"\b(DATEADD|DATEPART)\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
 
         private readonly SqliteCommand _inner = new SqliteCommand();
@@ -252,8 +255,9 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Moves each TOP (n) to a LIMIT n at the end of its own SELECT, and quotes the unit of
-        /// DATEADD and DATEPART.
+        /// Moves each TOP (n) to a LIMIT n at the end of its own SELECT, puts the subquery of each
+        /// OUTER APPLY (...) AS [tN], correlated as it is, in place of the [tN].[column] it gives,
+        /// and quotes the unit of DATEADD and DATEPART.
         /// </summary>
         internal static string Rewrite(string sql)
         {
@@ -263,6 +267,20 @@ namespace System.Data.SqlServerCe
                 int end = EndOfSelect(sql, top.Index + top.Length);
                 sql = sql.Substring(0, top.Index) + sql.Substring(top.Index + top.Length, end - top.Index - top.Length)
                     + " LIMIT " + top.Groups[1].Value + sql.Substring(end);
+            }
+
+            Match apply;
+            while ((apply = OuterApply.Match(sql)).Success)
+            {
+                int start = apply.Index + apply.Length, end = EndOfSelect(sql, start);
+                Match alias = ApplyAlias.Match(sql, end);
+                if (!alias.Success)
+                {
+                    break;
+                }
+                string subquery = "(" + sql.Substring(start, end - start) + ")";
+                sql = sql.Substring(0, apply.Index) + sql.Substring(alias.Index + alias.Length);
+                sql = Regex.Replace(sql, Regex.Escape(alias.Groups[1].Value) + @"\.\[\w+\]", column => subquery);
             }
 
             return DateFunction.Replace(sql, "$1('$2',");
