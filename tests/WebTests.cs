@@ -89,6 +89,8 @@ namespace TorviVia.Tests
 
             Assert.Equal("Ann Smith", helper.GetCookieValue("user"));
             Assert.DoesNotContain("Ann", HttpContext.Current.Response.Cookies["user"].Value);
+            helper.SetCookieValue("user", "Bob Smith");
+            Assert.Equal("Bob Smith", helper.GetCookieValue("user"));
 
             HttpContext.Current.Request.Cookies["user"].Value = "00" + HttpContext.Current.Request.Cookies["user"].Value.Substring(2);
             Assert.Null(helper.GetCookieValue("user"));

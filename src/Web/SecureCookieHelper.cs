@@ -13,7 +13,7 @@ namespace TorviVia.Web {
             HttpContext.Current.Response.Cookies.Add(cookie);
             // Also added to the request so that GetCookieValue in the same request sees the new
             // value.
-            HttpContext.Current.Request.Cookies.Add(cookie);
+            HttpContext.Current.Request.Cookies.Set(cookie);
         }
 
         public string GetCookieValue(string name) {
