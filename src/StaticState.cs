@@ -82,14 +82,17 @@ namespace TorviVia {
 
         private static System.Timers.Timer collectorTimer;
         public static void UpdateCollector() {
-            if (collectorTimer == null) {
-                collectorTimer = new System.Timers.Timer();
-                // The timer fires once, and the handler restarts it only while entries remain, so
-                // an empty store leaves no timer running.
-                collectorTimer.AutoReset = false;
-                collectorTimer.Interval = TimeSpan.FromSeconds(2).TotalMilliseconds;
-                collectorTimer.Elapsed += new ElapsedEventHandler(collectorTimer_Elapsed);
-                collectorTimer.Start();
+            // Under the lock that the handler clears the field with, so only one timer is made.
+            lock (__collectionLock) {
+                if (collectorTimer == null) {
+                    collectorTimer = new System.Timers.Timer();
+                    // The timer fires once, and the handler restarts it only while entries remain,
+                    // so an empty store leaves no timer running.
+                    collectorTimer.AutoReset = false;
+                    collectorTimer.Interval = TimeSpan.FromSeconds(2).TotalMilliseconds;
+                    collectorTimer.Elapsed += new ElapsedEventHandler(collectorTimer_Elapsed);
+                    collectorTimer.Start();
+                }
             }
         }
 

@@ -31,6 +31,7 @@ namespace TorviVia.Tests
             Assert.DoesNotMatch("id=\"plain_0\"[^>]*checked", page);
             Assert.Matches("id=\"member_2\"[^>]*checked", page);
             Assert.DoesNotMatch("id=\"member_1\"[^>]*checked", page);
+            Assert.Contains("PreRender raised", page);
 
             // Ticks plain_0 and member_1 as a browser posts them back: each with its input's value.
             string Posted(string name) => "&" + name + "=" + Uri.EscapeDataString(Regex.Match(page, "name=\"" + Regex.Escape(name) + "\"[^>]*value=\"([^\"]*)").Groups[1].Value);
@@ -49,6 +50,7 @@ namespace TorviVia.Tests
             Assert.Contains("OnMouseOver=\"document.all[&#39;roll_img&#39;].src = &#39;/on.png&#39;", page);
             Assert.Contains("OnMouseOut=\"document.all[&#39;roll_img&#39;].src = &#39;/off.png&#39;", page);
             Assert.Contains("<img name=\"roll_img\" src=\"off.png\" alt=\"Go\" />", page);
+            Assert.Contains(">Text only</a>", page);
         }
 
         [Fact]
@@ -138,12 +140,14 @@ namespace TorviVia.Tests
                     grid.Columns.Add(new SumField { DataField = "Amount", ShowCount = true, ShowAverage = true, LabelSum = "Sum", LabelCount = "Count", LabelAverage = "Average", FooterText = "Totals" });
                     form.Controls.Add(grid);
                     grid.DataBind();
+                    grid.DataBind(); // again, as a sort handler would
                     break;
                 case "checkboxes":
                     var plain = new WrappingCheckBoxList { ID = "plain", SelectedValues = new[] { "b" } };
                     plain.Items.Add(new ListItem("A", "a"));
                     plain.Items.Add(new ListItem("B & b", "b"));
                     var member = new WrappingCheckBoxList { ID = "member", DataSource = items, DataValueField = "Code", DataTextField = "Code", SelectedValues = new[] { items[2] }, SelectedValuesDataMember = "Code" };
+                    plain.PreRender += (sender, args) => _result.Text = "PreRender raised";
                     form.Controls.Add(plain);
                     form.Controls.Add(member);
                     plain.DataBind();
@@ -151,6 +155,7 @@ namespace TorviVia.Tests
                     break;
                 case "rollover":
                     form.Controls.Add(new RollOverButton { ID = "roll", ImageUrl = "~/off.png", ImageOnUrl = "~/on.png", Text = "Go" });
+                    form.Controls.Add(new RollOverButton { ID = "text", Text = "Text only" });
                     break;
                 case "validator":
                     form.Controls.Add(new TextBox { ID = "name" });
@@ -158,6 +163,7 @@ namespace TorviVia.Tests
                     var validator = new RequiredFieldValidator { ID = "required", ControlToValidate = "name" };
                     validator.Attributes["validatorLabel"] = Request.QueryString["label"] ?? "nameLabel";
                     form.Controls.Add(validator);
+                    form.Controls.Add(new CustomValidator { ID = "custom" });
                     form.Controls.Add(new ValidatorExtension());
                     break;
                 default:

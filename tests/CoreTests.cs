@@ -123,9 +123,13 @@ namespace TorviVia.Tests
 
             error.AddData(() => order.Id);
             error.AddData("customer", "Ann");
+            string note = null;
+            error.AddData(() => note);
+            error.AddData("none", null);
 
             Assert.Equal("42", error.Data["TorviVia.Tests.CoreTests.AddDataKeysWithCallerAndMemberName.Id"]);
             Assert.Equal("Ann", error.Data["TorviVia.Tests.CoreTests.AddDataKeysWithCallerAndMemberName.customer"]);
+            Assert.Equal(4, error.Data.Count);
         }
 
         private static XmlDocument Merge(string source, string transform, params string[] overrides)

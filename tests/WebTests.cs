@@ -122,6 +122,7 @@ namespace TorviVia.Tests
 
             Assert.True(image.Length > 100);
             Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, new[] { image[0], image[1], image[2] });
+            Assert.Empty(WebHost.RequestBytes("captcha.axd", url.Replace("width=120", "width=-1")));
         }
     }
 

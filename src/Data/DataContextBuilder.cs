@@ -144,12 +144,14 @@ namespace TorviVia.Data
             {
                 _currentTransaction.Rollback();
                 _currentTransaction = null;
+                _context.Transaction = null;
             }
 
             public void Commit()
             {
                 _currentTransaction.Commit();
                 _currentTransaction = null;
+                _context.Transaction = null;
             }
 
             public void SubmitChanges()

@@ -85,7 +85,7 @@ namespace TorviVia.Diagnostics
             if (value is ISerializable)
                 exception.Data.Add(ns + "." + method1 + "." + key, value);
             else
-                exception.Data.Add(ns + "." + method1 + "." + key, value.ToString());
+                exception.Data.Add(ns + "." + method1 + "." + key, value == null ? null : value.ToString());
         }
 
         public static void AddData(this Exception exception, string name, object value)
@@ -97,7 +97,7 @@ namespace TorviVia.Diagnostics
             var method = frame.GetMethod().Name;
 
             // checking ISerializable support
-            if (!(value is ISerializable))
+            if (value != null && !(value is ISerializable))
                 value = value.ToString();
 
             // Data.Add throws when the same caller adds the same name twice.

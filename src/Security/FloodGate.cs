@@ -30,28 +30,32 @@ namespace TorviVia.Security
         {
             if (HttpContext.Current != null)
             {
-                this.Cleanup();
-                string userHostAddress = HttpContext.Current.Request.UserHostAddress;
-                if (this._operators.ContainsKey(userHostAddress))
+                // One gate serves concurrent requests, so its table is read and written under a lock.
+                lock (this._operators)
                 {
-                    FloodGate.Attempt attempt = this._operators[userHostAddress];
-                    if (countAsFail)
+                    this.Cleanup();
+                    string userHostAddress = HttpContext.Current.Request.UserHostAddress;
+                    if (this._operators.ContainsKey(userHostAddress))
                     {
-                        attempt.Counter++;
+                        FloodGate.Attempt attempt = this._operators[userHostAddress];
+                        if (countAsFail)
+                        {
+                            attempt.Counter++;
+                        }
+                        if (attempt.Counter >= this._maximumAttempts)
+                        {
+                            attempt.Expires = DateTime.Now + this._lockoutDuration;
+                            throw this._throw(userHostAddress);
+                        }
+                        attempt.Expires = DateTime.Now + this._minimumDelayBetweenOperations;
+                        return;
                     }
-                    if (attempt.Counter >= this._maximumAttempts)
+                    this._operators[userHostAddress] = new FloodGate.Attempt
                     {
-                        attempt.Expires = DateTime.Now + this._lockoutDuration;
-                        throw this._throw(userHostAddress);
-                    }
-                    attempt.Expires = DateTime.Now + this._minimumDelayBetweenOperations;
-                    return;
+                        Counter = countAsFail ? 1 : 0,
+                        Expires = DateTime.Now + this._minimumDelayBetweenOperations
+                    };
                 }
-                this._operators[userHostAddress] = new FloodGate.Attempt
-                {
-                    Counter = countAsFail ? 1 : 0,
-                    Expires = DateTime.Now + this._minimumDelayBetweenOperations
-                };
             }
         }
 

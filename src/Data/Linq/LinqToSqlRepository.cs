@@ -114,6 +114,7 @@ namespace TorviVia.Data.Linq
 
             _currentTransaction.Rollback();
             _currentTransaction = null;
+            _dataContext.Transaction = null;
         }
 
         protected void Commit()
@@ -125,6 +126,7 @@ namespace TorviVia.Data.Linq
 
             _currentTransaction.Commit();
             _currentTransaction = null;
+            _dataContext.Transaction = null;
         }
 
         public void Dispose()

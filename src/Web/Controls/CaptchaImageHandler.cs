@@ -7,11 +7,18 @@ namespace TorviVia.Web.Controls
 {
     public class CaptchaImageHandler : IHttpHandler
     {
+        // Far above any captcha, yet small enough that drawing one stays cheap.
+        private const int MaximumSize = 1000;
 
         public void ProcessRequest(HttpContext context)
         {
-            int width = int.Parse(context.Request.QueryString["width"]);
-            int height = int.Parse(context.Request.QueryString["height"]);
+            int width, height;
+            if (!int.TryParse(context.Request.QueryString["width"], out width) || width < 1 || width > MaximumSize
+                || !int.TryParse(context.Request.QueryString["height"], out height) || height < 1 || height > MaximumSize)
+            {
+                context.Response.StatusCode = 400;
+                return;
+            }
             string key = context.Request.QueryString["key"];
 
             string token = CaptchaImage.GetToken(key);
@@ -27,16 +34,19 @@ namespace TorviVia.Web.Controls
 
                     var rect = new RectangleF(0, 0, width, height);
 
-                    var format = new StringFormat(StringFormat.GenericDefault);
-                    format.Alignment = StringAlignment.Center;
-                    format.LineAlignment = StringAlignment.Center;
+                    using (var format = new StringFormat(StringFormat.GenericDefault))
+                    using (Font ff = new Font("Times New Roman", 25, FontStyle.Bold))
+                    using (var brush = new SolidBrush(Color.Black))
+                    {
+                        format.Alignment = StringAlignment.Center;
+                        format.LineAlignment = StringAlignment.Center;
 
-                    Font ff = new Font("Times New Roman", 25, FontStyle.Bold);
-                    g.DrawString(
-                        token,
-                        ff,
-                        new SolidBrush(Color.Black),
-                        rect, format);
+                        g.DrawString(
+                            token,
+                            ff,
+                            brush,
+                            rect, format);
+                    }
 
                     using (var bmpTwist = new Bitmap(width, height))
                     {

@@ -60,10 +60,14 @@ namespace TorviVia.Web.Controls
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             if (navigateUrl != null)
             {
                 Attributes.Add("href", Page.ResolveUrl(navigateUrl));
             }
+            // Without both images the button shows its text and has nothing to roll over.
+            if (String.IsNullOrEmpty(imageUrl) || String.IsNullOrEmpty(imageOnUrl))
+                return;
             Attributes.Add("OnMouseOver", "document.all['" + this.ClientID +
             "_img'].src = '" + Page.ResolveUrl(imageOnUrl) +
             "'; window.status = ''; return true;");
@@ -81,7 +85,7 @@ namespace TorviVia.Web.Controls
         protected override void RenderContents(
         System.Web.UI.HtmlTextWriter writer)
         {
-            if (ImageUrl != string.Empty)
+            if (!String.IsNullOrEmpty(ImageUrl))
             {
                 System.Web.UI.WebControls.Image img = new System.Web.UI.WebControls.Image();
                 img.Attributes["name"] = ClientID + "_img";

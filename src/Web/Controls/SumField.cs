@@ -57,7 +57,7 @@ namespace TorviVia.Web.Controls
 
         /// <summary>
         /// Running totals, added to on every data row bound. The footer reads them, so it must bind
-        /// after the data rows.
+        /// after the data rows, and then clears them.
         /// </summary>
         private decimal internalSum;
 
@@ -128,6 +128,10 @@ namespace TorviVia.Web.Controls
                     {
                         sourceCell.Text = this.FooterText + "<br/>" + sourceCell.Text;
                     }
+
+                    // Read; the next binding of the grid counts from zero.
+                    this.internalSum = 0;
+                    this.internalCount = 0;
 
                     break;
 

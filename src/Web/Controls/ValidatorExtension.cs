@@ -88,6 +88,9 @@ function extValidateOnChange(val)
                     {
                         controlToHiliteID = bvalidator.ControlToValidate;
                     }
+                    // A validator with no control, such as a custom one, has nothing to mark.
+                    if (string.IsNullOrEmpty(controlToHiliteID))
+                        continue;
                     var controlToHilite = FindControlRecursive<Control>(bvalidator.Parent,
                                                                                  controlToHiliteID);
                     if (controlToHilite == null)

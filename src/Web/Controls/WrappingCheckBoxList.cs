@@ -137,6 +137,7 @@ namespace TorviVia.Web.Controls
 
         protected override void OnPreRender(EventArgs e)
         {
+            base.OnPreRender(e);
             controlToRepeat.AutoPostBack = AutoPostBack;
             //the following is to ensure we receive dynamically added controls events
             if (this.Page != null)
