@@ -27,15 +27,15 @@ namespace TorviVia.MsBuild
         public override bool Execute()
         {
             IList<ITaskItem> result = new List<ITaskItem>();
-            foreach (var sc in SourceFiles)
+            foreach (var sourceFile in SourceFiles)
             {
-                Log.LogMessage(MessageImportance.Normal, "Processing {0}", sc.ItemSpec);
+                Log.LogMessage(MessageImportance.Normal, "Processing {0}", sourceFile.ItemSpec);
                 
                 // A relative directory; it drives both the override lookup and the output
                 // subfolder. A rooted one is taken relative to the project folder (else to its
                 // root), so that the output lands under DestinationFolder.
-                var fileDirectory = Path.GetDirectoryName(sc.ItemSpec);
-                var fileName = Path.GetFileName(sc.ItemSpec);
+                var fileDirectory = Path.GetDirectoryName(sourceFile.ItemSpec);
+                var fileName = Path.GetFileName(sourceFile.ItemSpec);
                 if (Path.IsPathRooted(fileDirectory))
                 {
                     var projectDirectory = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
@@ -48,7 +48,7 @@ namespace TorviVia.MsBuild
                 var overrides = this.GetConfigurationForFile(fileDirectory);
                 if (overrides.Count > 0)
                 {
-                    Log.LogWarning("Override found for {0}", sc.ItemSpec);
+                    Log.LogWarning("Override found for {0}", sourceFile.ItemSpec);
                     foreach (var o in overrides)
                     {
                         Log.LogMessage("{0} => {1}", o.Key, o.Value);
@@ -59,18 +59,18 @@ namespace TorviVia.MsBuild
                 // Preserving whitespace keeps original formatting and makes whitespace text nodes
                 // visible to the merger.
                 sourceDoc.PreserveWhitespace = true;
-                sourceDoc.Load(sc.ItemSpec);
+                sourceDoc.Load(sourceFile.ItemSpec);
 
-                var sourceDirectory = Path.GetDirectoryName(Path.GetFullPath(sc.ItemSpec)) + Path.DirectorySeparatorChar;
-                foreach (var tr in Transformations)
+                var sourceDirectory = Path.GetDirectoryName(Path.GetFullPath(sourceFile.ItemSpec)) + Path.DirectorySeparatorChar;
+                foreach (var transformation in Transformations)
                 {
-                    var transformationDirectory = Path.GetDirectoryName(Path.GetFullPath(tr.ItemSpec)) + Path.DirectorySeparatorChar;
+                    var transformationDirectory = Path.GetDirectoryName(Path.GetFullPath(transformation.ItemSpec)) + Path.DirectorySeparatorChar;
                     // Whole folder names: a transform applies to files in its folder and below,
                     // and transforms apply in item order, later ones winning.
                     if (sourceDirectory.StartsWith(transformationDirectory))
                     {
-                        Log.LogMessage(MessageImportance.Normal, "Applying {0}", tr.ItemSpec);
-                        this.ApplyTransformation(sourceDoc, tr.ItemSpec, overrides);
+                        Log.LogMessage(MessageImportance.Normal, "Applying {0}", transformation.ItemSpec);
+                        this.ApplyTransformation(sourceDoc, transformation.ItemSpec, overrides);
                     }
                 }
 
@@ -98,11 +98,11 @@ namespace TorviVia.MsBuild
             return true;
         }
 
-        private void ApplyTransformation(XmlDocument sourceDoc, string p, Dictionary<string, string> overrides)
+        private void ApplyTransformation(XmlDocument sourceDoc, string transformationFile, Dictionary<string, string> overrides)
         {
             XmlDocument transformDoc = new XmlDocument();
             transformDoc.PreserveWhitespace = true;
-            transformDoc.Load(p);
+            transformDoc.Load(transformationFile);
             XmlMerger merger = new XmlMerger(sourceDoc.DocumentElement);
             merger.ApplyMerge(transformDoc.DocumentElement, overrides);
         }
@@ -139,7 +139,7 @@ namespace TorviVia.MsBuild
                     }
                 }
             }
-            ; return result;
+            return result;
         }
     }
 }
