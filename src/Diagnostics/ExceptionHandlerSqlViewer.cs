@@ -115,7 +115,7 @@ namespace TorviVia.Diagnostics
                         group p by p.Date.Date into q
                         select new { Key = q.Key, Count = q.Count() };
 
-                    int sumOfCounts = result.Max(p => (int?)p.Count) ?? 0;
+                    int maxCount = result.Max(p => (int?)p.Count) ?? 0;
 
                     bool alt = false;
                     foreach (var r in result.OrderByDescending(p => p.Key))
@@ -135,11 +135,11 @@ namespace TorviVia.Diagnostics
                         //
                         string image = string.Format("<div style=\"width: 400px\">" + 
                             "<span style=\"margin: 2px; width: {0}%; background: gray; border: 1px solid transparent;%\"></span>" +
-                            "</div>", r.Count * 100 / sumOfCounts);
+                            "</div>", r.Count * 100 / maxCount);
 
                         RenderColumnNoEncode(writer, image);
 
-                        RenderColumn(writer, string.Format("{0:0}%", (float)(r.Count * 100.0f) / (float)lastMonthEntries.Count()));
+                        RenderColumn(writer, string.Format("{0:0}%", r.Count * 100.0f / lastMonthEntries.Count()));
 
                         writer.RenderEndTag();
 
@@ -239,7 +239,7 @@ namespace TorviVia.Diagnostics
 	    }
 
         private void RenderRows(HtmlTextWriter writer, 
-            int numberOfRows, int startAt, IEnumerable<ExceptionHandlerSql.LogEntry> logEnties)
+            int numberOfRows, int startAt, IEnumerable<ExceptionHandlerSql.LogEntry> logEntries)
         {
             writer.AddAttribute(HtmlTextWriterAttribute.Href, "?startAt=0");
             writer.RenderBeginTag(HtmlTextWriterTag.A);
@@ -273,7 +273,7 @@ namespace TorviVia.Diagnostics
             writer.RenderEndTag();
 
             bool alt = false;
-            foreach (ExceptionHandlerSql.LogEntry entry in logEnties)
+            foreach (ExceptionHandlerSql.LogEntry entry in logEntries)
             {
                 if (alt)
                 {
