@@ -68,10 +68,10 @@ namespace TorviVia.Diagnostics
             }
 
             // compiling the lambda expression
-            var method = propertySelector.Compile();
+            var getValue = propertySelector.Compile();
 
             // invoking the lambda expression
-            var value = method.Invoke();
+            var value = getValue.Invoke();
 
             // build namespace.class.method for uniqueness
             var trace = new StackTrace();
@@ -79,13 +79,13 @@ namespace TorviVia.Diagnostics
             // shift which frame that is.
             var frame = trace.GetFrame(1);
             var ns = frame.GetMethod().DeclaringType.FullName;
-            var method1 = frame.GetMethod().Name;
+            var methodName = frame.GetMethod().Name;
 
             // checking ISerializable support
             if (value is ISerializable)
-                exception.Data.Add(ns + "." + method1 + "." + key, value);
+                exception.Data.Add(ns + "." + methodName + "." + key, value);
             else
-                exception.Data.Add(ns + "." + method1 + "." + key, value == null ? null : value.ToString());
+                exception.Data.Add(ns + "." + methodName + "." + key, value == null ? null : value.ToString());
         }
 
         public static void AddData(this Exception exception, string name, object value)
@@ -94,14 +94,14 @@ namespace TorviVia.Diagnostics
             var trace = new StackTrace();
             var frame = trace.GetFrame(1);
             var ns = frame.GetMethod().DeclaringType.FullName;
-            var method = frame.GetMethod().Name;
+            var methodName = frame.GetMethod().Name;
 
             // checking ISerializable support
             if (value != null && !(value is ISerializable))
                 value = value.ToString();
 
             // Data.Add throws when the same caller adds the same name twice.
-            exception.Data.Add(ns + "." + method + "." + name, value);
+            exception.Data.Add(ns + "." + methodName + "." + name, value);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace TorviVia.Net
 
 		public static bool MatchAny(string sourceIP, string[] compareTo)
 		{
-			var sourceIPa = IPAddress.Parse(sourceIP);
+			var sourceAddress = IPAddress.Parse(sourceIP);
 			foreach (var ip in compareTo)
 			{
 				if (ip.Contains("/"))
@@ -57,7 +57,7 @@ namespace TorviVia.Net
 					var compareIP = IPAddress.Parse(iprange[0]);
 					int subnet = int.Parse(iprange[1]);
 
-					if (sourceIPa.IsInSameSubnet(
+					if (sourceAddress.IsInSameSubnet(
 							compareIP,
 							SubnetMask.CreateByHostBitLength(32 - subnet)))
 						return true;
@@ -66,7 +66,7 @@ namespace TorviVia.Net
 				{
 					//not a CIDR notation, only check ips.
 					var compareIP = IPAddress.Parse(ip);
-					if (sourceIPa.Equals(compareIP))
+					if (sourceAddress.Equals(compareIP))
 						return true;
 				}
 			}
