@@ -16,14 +16,12 @@ namespace TorviVia.Data
 
         public DataContextBuilder()
         {
-            string connectionString = ConfigurationHelper.GetConnectionString();
-            _connectionString = connectionString;
+            _connectionString = ConfigurationHelper.GetConnectionString();
         }
 
         public DataContextBuilder(string connectionName)
         {
-            string connectionString = ConfigurationHelper.GetConnectionString(connectionName);
-            _connectionString = connectionString;
+            _connectionString = ConfigurationHelper.GetConnectionString(connectionName);
         }
 
         public IDataContext Build()

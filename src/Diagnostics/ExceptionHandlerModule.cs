@@ -68,7 +68,6 @@ namespace TorviVia.Diagnostics
 
         public void Dispose()
         {
-            ;
         }
 
         #endregion IHttpModule Members

@@ -38,7 +38,7 @@ namespace TorviVia.Net {
                 foreach (BypassElement regExStr in section.BypassList) {
                     // Each bypass address is used as a regular expression, matched anywhere in the
                     // full URI and ignoring case.
-                    if (Regex.IsMatch((String)host.ToString(), regExStr.Address, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) {
+                    if (Regex.IsMatch(host.ToString(), regExStr.Address, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) {
                         return true;
                     }
                 }

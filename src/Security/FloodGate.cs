@@ -9,7 +9,7 @@ namespace TorviVia.Security
     {
         public FloodGate(TimeSpan minimumDelayBetweenOperations, int maximumAttemps, TimeSpan lockoutDuration, Func<string, Exception> onError)
         {
-            this._operators = new Dictionary<string, FloodGate.Attempt>();
+            this._operators = new Dictionary<string, Attempt>();
             this._throw = onError;
             this._minimumDelayBetweenOperations = minimumDelayBetweenOperations;
             this._lockoutDuration = lockoutDuration;
@@ -37,7 +37,7 @@ namespace TorviVia.Security
                     string userHostAddress = HttpContext.Current.Request.UserHostAddress;
                     if (this._operators.ContainsKey(userHostAddress))
                     {
-                        FloodGate.Attempt attempt = this._operators[userHostAddress];
+                        Attempt attempt = this._operators[userHostAddress];
                         if (countAsFail)
                         {
                             attempt.Counter++;
@@ -50,7 +50,7 @@ namespace TorviVia.Security
                         attempt.Expires = DateTime.Now + this._minimumDelayBetweenOperations;
                         return;
                     }
-                    this._operators[userHostAddress] = new FloodGate.Attempt
+                    this._operators[userHostAddress] = new Attempt
                     {
                         Counter = countAsFail ? 1 : 0,
                         Expires = DateTime.Now + this._minimumDelayBetweenOperations
@@ -61,13 +61,13 @@ namespace TorviVia.Security
 
         private void Cleanup()
         {
-            List<KeyValuePair<string, FloodGate.Attempt>> list =
+            List<KeyValuePair<string, Attempt>> list =
                 (
                     from p in this._operators
                     where DateTime.Now > p.Value.Expires
                     select p
-                ).ToList<KeyValuePair<string, FloodGate.Attempt>>();
-            foreach (KeyValuePair<string, FloodGate.Attempt> current in list)
+                ).ToList();
+            foreach (KeyValuePair<string, Attempt> current in list)
             {
                 this._operators.Remove(current.Key);
             }
@@ -80,7 +80,7 @@ namespace TorviVia.Security
             public int Counter;
         }
 
-        private Dictionary<string, FloodGate.Attempt> _operators;
+        private Dictionary<string, Attempt> _operators;
 
         private Func<string, Exception> _throw;
 

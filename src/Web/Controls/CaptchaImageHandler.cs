@@ -72,8 +72,8 @@ namespace TorviVia.Web.Controls
             {
                 for (int j = 0; j < width; j++)
                 {
-                    int x = (int)((double)j + (distortion * Math.Sin(Math.PI * ((double)i) / 64.0)));
-                    int y = (int)((double)i + (distortion * Math.Cos(Math.PI * ((double)j) / 64.0)));
+                    int x = (int)(j + (distortion * Math.Sin(Math.PI * i / 64.0)));
+                    int y = (int)(i + (distortion * Math.Cos(Math.PI * j / 64.0)));
                     if (x < 0 || x >= width) x = 0;
                     if (y < 0 || y >= height) y = 0;
                     var rgb1 = source.GetPixel(x, y);
